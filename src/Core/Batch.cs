@@ -155,7 +155,7 @@ public static class Batch
             result.After = o.Bytes.Length;
 
             bool sameShape = Formats.SameFormat(item.Info.Kind, o.Format)
-                          && o.Width == item.Info.Upright.Width && o.Height == item.Info.Upright.Height;
+                          && o.Width == item.Info.Upright.W && o.Height == item.Info.Upright.H;
             // This only counts when the format and the upright size are both unchanged. A result
             // that grows after a resize or a format change is never flagged, because the two files
             // are not comparable.

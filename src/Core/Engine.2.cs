@@ -68,6 +68,7 @@ public static class Engine
     private static List<string> UnloadableWindowsCodecs()
     {
         var dead = new List<string>();
+        if (!OperatingSystem.IsWindows()) return dead;
         try
         {
             using var cats = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(
@@ -654,7 +655,7 @@ public static class Engine
                 return tiff;
 
             case OutFormat.Bmp:
-                return BmpWriter.Write(px, m.Dpi);
+                return BmpWriter.Write(px, m.Dpi, m.PadTo);
 
             case OutFormat.Gif:
                 return MagicEncode(px.Channels == 1 ? px.ToBgr() : px, ".gif",

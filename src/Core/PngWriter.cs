@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Darkroom.Core;
 
 /// <summary>A PNG, written directly, its rows filtered in parallel.</summary>
@@ -8,6 +10,13 @@ namespace Darkroom.Core;
 /// </remarks>
 public static class PngWriter
 {
+    /// <summary>
+    /// The picture with the metadata, density and padding of <paramref name="m"/>, written in by the
+    /// container's own writer. Fast filters no row, for a PNG that is only passed on to another encoder.
+    /// </summary>
+    public static byte[] Write(Raster r, MetaOut m, PngEffort effort) =>
+        Containers.Png(Write(r, null!, null, null, m.Dpi, effort == PngEffort.Fast ? 0 : -1), m, recompress: false);
+
     /// <summary>
     /// strategy: -1 picks a filter per row, 0 to 4 forces that filter for every row.
     /// </summary>

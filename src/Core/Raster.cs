@@ -20,6 +20,8 @@ public sealed class Raster : IPixelSource
     /// <summary>1 (greyscale), 3 (blue, green, red) or 4 (with alpha).</summary>
     public readonly int Channels;
     public readonly byte[] Data;
+    /// <summary>What the pixels came from, where that matters to a writer.</summary>
+    public PixelFormat Format;
 
     public Raster(int width, int height, int channels, byte[]? data = null)
     {

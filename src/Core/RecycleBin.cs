@@ -40,6 +40,13 @@ public static partial class RecycleBin
         return null;
     }
 
+    /// <summary>Whether the drive the path is on has a Recycle Bin; a network folder or a memory card may not.</summary>
+    public static bool Covers(string path)
+    {
+        var info = new SHQUERYRBINFO { cbSize = (uint)Marshal.SizeOf<SHQUERYRBINFO>() };
+        return SHQueryRecycleBinW(Path.GetPathRoot(Path.GetFullPath(path)), ref info) == 0;
+    }
+
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHFileOperationW(ref SHFILEOPSTRUCT op);
 

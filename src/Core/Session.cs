@@ -66,7 +66,7 @@ public static class Session
         Post(() => StateChanged?.Invoke());
     }
 
-    public static void SetRecipe(Recipe recipe, string presetName, bool edited = false)
+    public static void SetRecipe(Recipe recipe, string presetName = "", bool edited = false)
     {
         Recipe = recipe.Clone(); PresetName = presetName; PresetEdited = edited;
         Trials.Clear();
