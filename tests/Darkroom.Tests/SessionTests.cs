@@ -161,7 +161,7 @@ public sealed class SessionTests : IDisposable
     {
         var original = File.ReadAllBytes(Picture(In("in", "a.jpg"), quality: 30));
         await Session.Add([In("in", "a.jpg")], subfolders: false);
-        var recipe = new Recipe { JpegQuality = 100, NamePattern = "{name}_{counter}" };
+        var recipe = new Recipe { JpegQuality = 100, IfExists = ExistsKind.AddNumber };
 
         Session.Data.SaveSettings(new Settings { Larger = nameof(LargerKind.UseOriginal) });
         var used = Assert.Single((await Run(recipe)).Results);
