@@ -51,18 +51,33 @@ public sealed class BeforeAfter : FrameworkElement
     }
 
     /// <summary>
-    /// Two pictures to compare, and whether to keep where the last pair was looked at.
+    /// Two pictures to compare, and whether this renders the same picture again, keeping where
+    /// the last pair was looked at.
     /// Re-processing a picture that is being inspected keeps the view, which is the point of
     /// the tool: fiddling with a setting until the result is what is wanted cannot mean
     /// scrolling back over the same ground each time.
     /// </summary>
-    public void Set(BitmapSource? before, BitmapSource? after, bool keepView)
+    public void Set(BitmapSource? before, BitmapSource? after, bool render)
     {
         _before = before; _after = after;
-        if (!keepView) { _zoom = 0; _centre = new System.Windows.Point(0.5, 0.5); _split = 0.5; }
+        if (!render) Reset();
         InvalidateVisual();
         ZoomChanged?.Invoke();
     }
+
+    /// <summary>
+    /// Just the original changing. Rendering the same picture again keeps the result and the view;
+    /// otherwise the result goes, the view starts over and nothing is drawn until the result is
+    /// there, so the pair appears together.
+    /// </summary>
+    public void Set(BitmapSource? before, bool render)
+    {
+        if (render) { Set(before, _after, true); return; }
+        _before = before; _after = null;
+        Reset();
+    }
+
+    private void Reset() { _zoom = 0; _centre = new System.Windows.Point(0.5, 0.5); _split = 0.5; }
 
     /// <summary>
     /// Just the processed image changing -- a setting being dragged -- leaves the original,

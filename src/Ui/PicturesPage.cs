@@ -92,6 +92,7 @@ public sealed class PicturesPage : PageBase
 
     private readonly ListBox _list;
     private readonly RecipePanel _panel;
+    public RecipePanel RecipePanel => _panel;
     private readonly Grid _gridHost;
     private readonly Grid _previewHost;
     private readonly Border _empty;
@@ -138,7 +139,7 @@ public sealed class PicturesPage : PageBase
         addFolder.Click += (_, _) => AddPaths(Kit.AskFolders("Folders of pictures to add", true));
 
         // A saved sort name not in SortNames gives -1, which Max turns into "As added".
-        _sort = Kit.Choice(SortNames, Math.Max(0, Array.IndexOf(SortNames, settings.Sort)), i =>
+        _sort = Kit.Choice(SortNames, Math.Max(0, Array.IndexOf(SortNames, settings.Sort.CapitalFirst())), i =>
         {
             var s = Session.Data.LoadSettings();
             s.Sort = SortNames[i];

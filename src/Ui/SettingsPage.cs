@@ -93,8 +93,8 @@ public sealed class SettingsPage : PageBase
 
         // Queried every time the page is shown, not once in the constructor.
         var rows = Formats.Support();
-        _formats.SetRows(rows.Select(r => new[] { r.Format, r.Reads ? "Yes" : "No", r.Writes ? "Yes" : "No", r.Handled }).ToList(),
-            (row, col) => col switch { 0 => Kit.Fg, 1 => rows[row].Reads ? Kit.Good : Kit.Watch, 2 => rows[row].Writes ? Kit.Good : Kit.Dim, _ => Kit.Dim },
+        _formats.SetRows(rows.Select(r => new[] { r.Format, r.CanRead ? "Yes" : "No", r.CanWrite ? "Yes" : "No", r.Detail }).ToList(),
+            (row, col) => col switch { 0 => Kit.Fg, 1 => rows[row].CanRead ? Kit.Good : Kit.Watch, 2 => rows[row].CanWrite ? Kit.Good : Kit.Dim, _ => Kit.Dim },
             "Nothing to show yet.");
     }
 
