@@ -33,15 +33,11 @@ public sealed class SessionTests : IDisposable
     private string In(params string[] parts) => Path.Combine([_dir, .. parts]);
     private string Trashed(string name) => In("xdg", "Trash", "files", name);
 
-    /// <summary>A noisy picture, so that its size answers to the quality it is saved at.</summary>
     private static string Picture(string path, int width = 120, int height = 80, int quality = 90)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using var image = new MagickImage(MagickColors.SteelBlue, (uint)width, (uint)height);
-        image.AddNoise(NoiseType.Gaussian);
-        image.Quality = (uint)quality;
-        image.Write(path);
-        return path;
+        var photo = Pictures.Photo(width, height);
+        photo.Quality = (uint)quality;
+        return Pictures.Save(Directory.CreateDirectory(Path.GetDirectoryName(path)!).FullName, Path.GetFileName(path), photo);
     }
 
     private static async Task<BatchReport> Run(Recipe recipe, Func<string, (ExistsKind, bool)>? ask = null)
