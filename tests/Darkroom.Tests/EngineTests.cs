@@ -134,6 +134,7 @@ public sealed class EngineTests : IDisposable
     [InlineData(OutFormat.Jpeg)]
     [InlineData(OutFormat.Png)]
     [InlineData(OutFormat.Webp)]
+    [InlineData(OutFormat.Bmp)]
     public void Target_between_pads_a_small_picture_into_the_window(OutFormat format)
     {
         var src = Engine.Probe(Source("jpg"));
