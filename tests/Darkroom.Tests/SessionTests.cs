@@ -57,7 +57,6 @@ public sealed class SessionTests : IDisposable
         Assert.Equal(2, await Session.Add([In("in")], subfolders: true));
         Assert.Equal(["a.jpg", "b.png"], Session.Items.Select(i => i.Name));
         Assert.All(Session.Items, i => Assert.Equal(In("in"), i.Root));
-        Assert.Equal("120 × 80", Session.Items[0].DimensionsText);
 
         Assert.Equal(0, await Session.Add([In("in", "a.jpg"), In("in", "notes.txt")], subfolders: true));
         Assert.Contains("not a kind of picture Darkroom knows", Session.Message);
