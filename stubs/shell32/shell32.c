@@ -1,7 +1,8 @@
 /*
  * A stand-in for the two calls Darkroom makes into Windows' shell32 (RecycleBin.cs), for Linux:
- * SHQueryRecycleBinW answers that a bin is there, and SHFileOperationW with FO_DELETE moves each file into
- * the freedesktop trash ($XDG_DATA_HOME/Trash, else $HOME/.local/share/Trash), with its .trashinfo.
+ * the freedesktop trash ($XDG_DATA_HOME/Trash, else $HOME/.local/share/Trash) stands for the Recycle Bin.
+ * SHQueryRecycleBinW answers whether it can be written; SHFileOperationW with FO_DELETE moves each file into it,
+ * with its .trashinfo.
  * Built by the test project into shell32.dll beside the test assemblies, a name .NET probes on Linux.
  */
 #include <errno.h>
@@ -25,14 +26,6 @@ typedef struct {
 } SHFILEOPSTRUCTW;
 
 typedef struct { unsigned int cbSize; long long i64Size; long long i64NumItems; } SHQUERYRBINFO;
-
-int SHQueryRecycleBinW(const uint16_t *root, SHQUERYRBINFO *info)
-{
-    (void)root;
-    info->i64Size = 0;
-    info->i64NumItems = 0;
-    return 0;
-}
 
 /* One UTF-16 name, up to its terminator, as UTF-8. */
 static char *utf8(const uint16_t *s)
@@ -62,6 +55,18 @@ static void folders(char *trash, size_t size)
     mkdir(trash, 0700);
     snprintf(sub, sizeof sub, "%s/files", trash); mkdir(sub, 0700);
     snprintf(sub, sizeof sub, "%s/info", trash); mkdir(sub, 0700);
+}
+
+/* One trash in the home folder serves every drive: there is a bin when its files folder can be written. */
+int SHQueryRecycleBinW(const uint16_t *root, SHQUERYRBINFO *info)
+{
+    char trash[4096], files[4096];
+    (void)root;
+    folders(trash, sizeof trash);
+    snprintf(files, sizeof files, "%s/files", trash);
+    info->i64Size = 0;
+    info->i64NumItems = 0;
+    return access(files, W_OK) == 0 ? 0 : (int)0x80004005; /* E_FAIL */
 }
 
 static int trash_one(const char *path)
