@@ -590,7 +590,7 @@ public static class Containers
     /// </summary>
     public static (int W, int H, int Depth, int Type) PngInfo(byte[] png) => png.Length < 26 ? (0, 0, 0, 0) :
         ((int)BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(16)),
-         (int)BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(20)), png[25], png[24]);
+         (int)BinaryPrimitives.ReadUInt32BigEndian(png.AsSpan(20)), png[24], png[25]);
 
     /// <summary>
     /// A WebP file rebuilt from its own image and animation chunks, with the

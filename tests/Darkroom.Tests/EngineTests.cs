@@ -90,7 +90,8 @@ public sealed class EngineTests : IDisposable
         var largest = back.MaxBy(f => f.Width)!;
         Assert.Equal((side, side), ((int)largest.Width, (int)largest.Height));
         Assert.Equal((side, side), (o.Width, o.Height));
-        if (format == OutFormat.Png) Assert.Equal(variant ? 3 : 6, o.Bytes[25]);                      // the colour type
+        if (format == OutFormat.Png) Assert.Equal(variant ? 3 : 6, Containers.PngInfo(o.Bytes).Type);          // the colour type
+        if (format == OutFormat.Png && !variant) Assert.Contains("pHYs", Encoding.ASCII.GetString(o.Bytes));    // the density
         if (format == OutFormat.Webp) Assert.Equal(variant, Encoding.ASCII.GetString(o.Bytes).Contains("VP8L"));
     }
 
