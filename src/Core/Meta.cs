@@ -159,16 +159,16 @@ public static class Meta
                     int nul = Array.IndexOf(data, (byte)0);
                     if (nul >= 0 && nul + 2 < data.Length) m.Icc ??= Inflate(data.AsSpan(nul + 2));
                 }
-                else if (Starts(data, "XML:com.adobe.xmp\0"u8.ToArray()))
+                else if (data.Length >= 20 && Starts(data, "XML:com.adobe.xmp\0"u8.ToArray()))
                 {
                     // The keyword and its NUL take 18 bytes. Byte 18 is the compression flag and
-                    // byte 19 the method.
+                    // byte 19 the method; a chunk too short to hold them is no packet.
                     int i = 18;
                     bool packed = data[i] != 0; i += 2;
                     i = Array.IndexOf(data, (byte)0, i) + 1;                 // language
-                    i = Array.IndexOf(data, (byte)0, i) + 1;                 // translated keyword
-                    // A missing terminator makes IndexOf return -1, which turns i into 0, so this
-                    // rejects a malformed chunk.
+                    if (i > 0) i = Array.IndexOf(data, (byte)0, i) + 1;      // translated keyword
+                    // A missing terminator makes IndexOf return -1, which turns i into 0 and keeps
+                    // it there, so this rejects a malformed chunk.
                     if (i > 0 && i <= data.Length)
                         m.Xmp ??= packed ? Inflate(data.AsSpan(i)) : data.AsSpan(i).ToArray();
                 }

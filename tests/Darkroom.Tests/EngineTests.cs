@@ -168,6 +168,17 @@ public sealed class EngineTests : IDisposable
         using var back = Pictures.Read(o.Bytes);
         Assert.Equal(100u, back[0].Width);
         Assert.Equal(kept ? "Testmaker" : null, back[0].GetExifProfile()?.GetValue(ExifTag.Make)?.Value);
+
+        // An XMP chunk that ends right after its keyword is no packet, and the picture still converts.
+        var png = File.ReadAllBytes(Source("png"));
+        using var xmp = new MemoryStream();
+        xmp.Write(png, 0, 33);                                   // the signature and the header chunk
+        Containers.PngChunk(xmp, "iTXt", "XML:com.adobe.xmp\0"u8);
+        xmp.Write(png, 33, png.Length - 33);
+        var path = Path.Combine(_dir, "xmp.png");
+        File.WriteAllBytes(path, xmp.ToArray());
+        var jpeg = Engine.Process(Engine.Probe(path), new Recipe { Metadata = kind, Format = OutFormat.Jpeg }, Job.None);
+        Assert.Equal(ImageKind.Jpeg, Formats.Detect(jpeg.Bytes));
     }
 
     [Fact]
