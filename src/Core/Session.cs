@@ -396,12 +396,15 @@ public static class Session
                 var done = replaced.ToDictionary(r => r.Item, r => r.Output);
                 for (int i = 0; i < Items.Count; i++)
                 {
-                    if (!done.TryGetValue(Items[i], out string? now)) continue;
-                    string root = Items[i].Root;
+                    var old = Items[i];
+                    if (!done.TryGetValue(old, out string? now)) continue;
+                    string root = old.Root;
                     // Each new file is probed off the window's thread, because reading the header
-                    // is what costs time.
+                    // is what costs time. Rows can be removed or added meanwhile, so the row is
+                    // looked up again; a removed one is gone, and the walk starts over.
                     var info = await Task.Run(() => Engine.Probe(now));
-                    Items[i] = new Item(now, root, info) { Status = Items[i].Status, Tone = Items[i].Tone };
+                    i = Items.IndexOf(old);
+                    if (i >= 0) Items[i] = new Item(now, root, info) { Status = old.Status, Tone = old.Tone };
                 }
                 Trials.Clear();
                 ListChanged?.Invoke();

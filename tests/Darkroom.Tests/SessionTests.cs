@@ -149,6 +149,25 @@ public sealed class SessionTests : IDisposable
         Assert.Equal(Verdict.Kept, kept.Verdict);
         Assert.StartsWith("The result would be larger than the original", kept.Reason);
         Assert.Equal(small, File.ReadAllBytes(In("in", "small.jpg")));
+
+        // A row removed while the new files are read leaves every other row to its own file.
+        Session.Clear();
+        await Session.Add([Picture(In("in", "c.jpg")), Picture(In("in", "d.jpg"))], subfolders: false);
+        var c = Session.Items[0];
+        SynchronizationContext.SetSynchronizationContext(new UserBetweenSteps(() => Session.Remove([c])));
+        await Run(new Recipe { Output = OutputKind.Replace, Resize = ResizeKind.Width, Width = 60 });
+        Assert.Equal([(In("in", "d.jpg"), 60)], Session.Items.Select(i => (i.Path, i.Info.Width)));
+    }
+
+    /// <summary>A window's thread, where the user can act between two steps of the session's work.</summary>
+    private sealed class UserBetweenSteps(Action user) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback step, object? state) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            SetSynchronizationContext(this);
+            try { user(); step(state); }
+            finally { SetSynchronizationContext(null); }
+        });
     }
 
     [Fact]
