@@ -197,9 +197,9 @@ public static class Batch
                 // The random suffix keeps two temp files for the same target apart, and the
                 // extension marks any leftover as this program's.
                 var tmp = target + "." + Guid.NewGuid().ToString("N")[..8] + ".darkroom-tmp";
-                File.WriteAllBytes(tmp, o.Bytes);
                 try
                 {
+                    File.WriteAllBytes(tmp, o.Bytes);
                     // A cancel here is caught below, so no outside cancel handler has been told
                     // the picture is done while its file stands half-replaced.
                     control.Token.ThrowIfCancellationRequested();
@@ -215,8 +215,16 @@ public static class Batch
                     }
                     // Move -- not overwrite -- so no write goes to a path the original may still
                     // occupy. A file that turned up at the target since the check makes this
-                    // throw, which the handler below reports.
-                    File.Move(tmp, target!, false);
+                    // throw. The original is in the Recycle Bin by now, so the new picture is kept
+                    // under its temp name and the report says where.
+                    try { File.Move(tmp, target!, false); }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    {
+                        result.Verdict = Verdict.Failed;
+                        result.Reason = "The original is in the Recycle Bin, but the new picture could not take its place (" + ex.Message + "), so it was kept as " + Path.GetFileName(tmp) + ".";
+                        tmp = "";
+                        return;
+                    }
                     // Clearing tmp marks the move as done, so the finally block does not delete
                     // the file that now sits at the target.
                     tmp = "";
@@ -261,7 +269,6 @@ public static class Batch
             Directory.CreateDirectory(Path.GetDirectoryName(target2)!);
 
             var stagedDir2 = target2 + "." + Guid.NewGuid().ToString("N")[..8] + ".darkroom-tmp";
-            File.WriteAllBytes(stagedDir2, bytes);
             // A move, not an overwrite. `File.Move(overwrite: false)` throws if the target
             // exists - but only at this moment, and another batch, another copy of
             // Darkroom, or Explorer may have found the same free name since
@@ -270,6 +277,7 @@ public static class Batch
             var tmp2 = stagedDir2;
             try
             {
+                File.WriteAllBytes(stagedDir2, bytes);
                 while (true)
                 {
                     try
@@ -385,11 +393,11 @@ public static class Batch
         int restored = 0;
         foreach (var r in results.Where(r => r.LargerThanOriginal && !r.UsedOriginal && r.Output.Length > 0 && File.Exists(r.Output)))
         {
+            // Copying to a temp file and then moving it over the output means the output is never
+            // left half-written.
+            var tmp = r.Output + ".darkroom-tmp";
             try
             {
-                // Copying to a temp file and then moving it over the output means the output is
-                // never left half-written.
-                var tmp = r.Output + ".darkroom-tmp";
                 File.Copy(r.Item.Path, tmp, true);
                 // The overwrite is deliberate here: the file being replaced is this batch's own
                 // result.
@@ -402,6 +410,7 @@ public static class Batch
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 r.Notes.Add("The original could not be copied over the result: " + ex.Message);
+                try { File.Delete(tmp); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
         }
         return restored;
