@@ -75,7 +75,7 @@ public sealed partial class ExifTags {
 	/// </summary>
 	static List<ExifEntry> ReadIfd(Stream s, long start, long length, uint at, bool big, bool keepAll) {
 		var list = new List<ExifEntry>();
-		if (at < 8 || at + 2 > length) return list;
+		if (at < 8 || at + 2L > length) return list;
 		s.Position = start + at;
 		Span<byte> two = stackalloc byte[2];
 		s.ReadExactly(two);

@@ -30,7 +30,7 @@ public static class Fmt
         return kb.ToString(bytes < 100 * 1024 ? "0.0" : "0", CultureInfo.InvariantCulture) + " KB";
     }
 
-    public static string Count(long n, string one, string many) => n == 1 ? "1 " + one : $"{n:N0} {many}";
+    public static string Count(long n, string one, string many) => n == 1 ? "1 " + one : n.ToString("N0", CultureInfo.InvariantCulture) + " " + many;
 
     public static string Date(DateTime t) => t == default ? "" : t.ToString("d MMM yyyy, HH:mm", CultureInfo.InvariantCulture);
 
