@@ -216,9 +216,15 @@ public sealed class BeforeAfter : FrameworkElement
     }
 
     /// <summary>
-    /// Counts as near within 14 units either side, roughly the radius of the 13-unit knob.
+    /// Counts as near within 14 units either side, roughly the radius of the 13-unit knob, of the
+    /// line where it is drawn: held inside the visible part of the picture.
     /// </summary>
-    private bool NearSplit(System.Windows.Point p) => Math.Abs(p.X - (Area().X + Area().Width * _split)) <= 14;
+    private bool NearSplit(System.Windows.Point p)
+    {
+        var area = Area();
+        var visible = Rect.Intersect(area, new Rect(0, 0, ActualWidth, ActualHeight));
+        return !visible.IsEmpty && Math.Abs(p.X - Math.Clamp(area.X + area.Width * _split, visible.Left, visible.Right)) <= 14;
+    }
 
     protected override void OnMouseMove(System.Windows.Input.MouseEventArgs e)
     {
@@ -268,6 +274,13 @@ public sealed class BeforeAfter : FrameworkElement
     {
         _draggingSplit = _panning = false;
         ReleaseMouseCapture();
+    }
+
+    /// <summary>A capture lost mid-drag (another window took the mouse) ends the drag too.</summary>
+    protected override void OnLostMouseCapture(System.Windows.Input.MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+        _draggingSplit = _panning = false;
     }
 
     protected override void OnMouseWheel(MouseWheelEventArgs e)

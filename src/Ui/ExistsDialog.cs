@@ -45,9 +45,10 @@ public sealed class ExistsDialog : Dialog
         panel.Children.Add(new Border { Height = 8 });
         panel.Children.Add(d._all);
         // Passing IsDefault makes Enter choose Add a number, the choice that leaves the existing
-        // file alone.
+        // file alone; the Skip button from the base gives the default up to it.
         var step = new Button { Content = "Add a number", Margin = new(10, 0, 0, 0), IsDefault = true,
             ToolTip = "The new file is saved as \"name (2)\"; the one already there is left alone." };
+        ((Button)d.Buttons.Children[0]).IsDefault = false;
         var put  = Kit.Ghost("Replace it (old file to the Recycle Bin)");
         put.Margin = new(10, 0, 0, 0);
         step.Click += (_, _) => { d._what = ExistsKind.AddNumber; d.DialogResult = true; };

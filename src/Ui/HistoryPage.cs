@@ -86,9 +86,10 @@ public sealed class HistoryPage : PageBase
             redo.Click += (_, _) =>
             {
                 if (!Session.Allowed()) return;
-                // Strips the " (changed)" suffix to get the preset name, and marks the recipe as
-                // modified when that suffix was there or no preset was used.
-                Session.SetRecipe(recipe, batch.Preset.Replace(" (changed)", ""), batch.Preset.EndsWith(" (changed)") || batch.Preset == "Custom settings");
+                // Strips the " (changed)" suffix to get the preset name, "Custom settings" standing for
+                // none, and marks the recipe as modified when that suffix was there or no preset was used.
+                Session.SetRecipe(recipe, batch.Preset == "Custom settings" ? "" : batch.Preset.Replace(" (changed)", ""),
+                                  batch.Preset.EndsWith(" (changed)") || batch.Preset == "Custom settings");
                 Session.Say("Loaded the settings of the batch of " + Fmt.Local(batch.Ts).ToString("d MMM yyyy, HH:mm") + ".", false);
                 Kit.Navigate?.Invoke("Pictures");
             };

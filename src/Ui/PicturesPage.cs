@@ -703,7 +703,7 @@ public sealed class PicturesPage : PageBase
                 _beforeBitmap = fitted;
                 _beforeKey = beforeKey;
                 // When freshly opened, the viewer is not drawn until the result arrives, so the
-                // pair appears together.
+                // pair appears together; where no result comes, the left picture is drawn alone.
                 _viewer.Set(fitted, render: !fresh);
             }
 
@@ -712,6 +712,7 @@ public sealed class PicturesPage : PageBase
             {
                 _resultInfo.Text = "No result yet: " + rejected[0];
                 _resultInfo.Foreground = Kit.Watch;
+                _viewer.InvalidateVisual();
                 return;
             }
 
@@ -750,6 +751,7 @@ public sealed class PicturesPage : PageBase
             if (token.IsCancellationRequested || _previewItem != item) return;
             _resultInfo.Text = "This picture cannot be done: " + Engine.Reason(ex, info.Kind);
             _resultInfo.Foreground = Kit.Bad;
+            _viewer.InvalidateVisual();
         }
     }
 }

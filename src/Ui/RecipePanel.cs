@@ -367,7 +367,7 @@ public sealed class RecipePanel : UserControl
         if (r.Resize != ResizeKind.None)
         {
             resize.Add(Tick("Only shrink, never enlarge", r.OnlyShrink, v => R.OnlyShrink = v,
-                "A picture that is already smaller than the size asked for is left at its own size."));
+                "A picture that is already smaller than the size asked for is left at its own size.", structure: true));
             resize.Add(Tick("Light sharpening after a downscale", r.Sharpen, v => R.Sharpen = v,
                 "Shrinking softens a picture slightly; this puts a little crispness back. It is "
                 + "never applied to a picture that was not made smaller."));

@@ -58,8 +58,9 @@ public static class Thumbs
                 Waiting.RemoveFirst();
             }
             if (item.HasProblem) continue;
-            // Requests taken while not allowed are dropped, not put back.
-            if (!Session.Allowed()) continue;
+            // Requests taken while not allowed are dropped, not put back; clearing ThumbAsked lets
+            // the item ask again when it is next shown.
+            if (!Session.Allowed()) { item.ThumbAsked = false; continue; }
             try
             {
                 var problem = Engine.Damage(item.Info);
