@@ -205,14 +205,11 @@ public static class Engine
         if (code is 0x88982F50 or 0xC00D5212)   // WINCODEC_ERR_COMPONENTNOTFOUND, MF_E_TOPO_CODEC_NOT_FOUND
         {
             if (kind == ImageKind.Heic)
-                return "This PC has no codec for this picture. HEIC photos need the \"HEVC Video Extensions\" codec from the Microsoft " +
-                       "Store (some PCs come with it; Microsoft charges a small fee otherwise). Darkroom uses Windows' own codec for " +
-                       "HEIC and does not include one.";
+                return "This PC has no codec for this picture. " + Formats.HevcHelp;
             if (code == 0xC00D5212) return "This PC has no codec for what is inside this file.";
         }
         if (code == 0x88982F50 && kind == ImageKind.Raw)
-            return "Windows' RAW codec does not know this camera's files. Camera RAW files need the free \"Raw Image Extension\" from the " +
-                   "Microsoft Store.";
+            return "Windows' RAW codec does not know this camera's files. " + Formats.RawHelp;
 
         if (code is 0x88982F07 or 0x88982F50)
             return "Not a picture this PC can read (no codec recognises it).";
@@ -225,8 +222,7 @@ public static class Engine
         var raw = e.Message.Split('\n')[0].Trim();
         if (raw.Contains("could not be instantiated", StringComparison.OrdinalIgnoreCase))
             return kind == ImageKind.Raw
-                ? "Windows' RAW codec for this file is not installed properly. Camera RAW files need the free \"Raw Image Extension\" " +
-                  "from the Microsoft Store."
+                ? "Windows' RAW codec for this file is not installed properly. " + Formats.RawHelp
                 : "The Windows codec for this file is not installed properly.";
         if (raw.Contains("decoder failed", StringComparison.OrdinalIgnoreCase) ||
             raw.Contains("corrupt", StringComparison.OrdinalIgnoreCase))
@@ -361,9 +357,9 @@ public static class Engine
         }
         var plan = Plan.For(src.Width, src.Height, src.Orientation, none);
 
-        var jobScale = Math.Min(1.0, (double)maxSide / Math.Max(plan.Width, plan.Height));
-        plan.Width = Math.Max(1, (int)Math.Round(plan.Width * jobScale));
-        plan.Height = Math.Max(1, (int)Math.Round(plan.Height * jobScale));
+        var scale = Math.Min(1.0, (double)maxSide / Math.Max(plan.Width, plan.Height));
+        plan.Width = Math.Max(1, (int)Math.Round(plan.Width * scale));
+        plan.Height = Math.Max(1, (int)Math.Round(plan.Height * scale));
         // The pipeline renders before the turn. For 90° and 270° its sides are swapped, so the
         // size after Turn equals the plan's size.
         plan.PipeWidth = r.Rotate is 90 or 270 ? plan.Height : plan.Width;
@@ -522,17 +518,17 @@ public static class Engine
             && (Formats.HasTransparency(format) || !src.HasAlpha)
             && src.Bytes < int.MaxValue / 2)
         {
-            var keepColour = r.Metadata == MetaKind.Keep && !r.SetDpi;
+            var copyOriginal = r.Metadata == MetaKind.Keep && !r.SetDpi;
             // A copy is tried only when the recipe asks to keep the data, or when the original
             // already meets the size target. Rewriting the metadata is possible only for JPEG, PNG
             // and WebP containers.
             if ((r.KeepPictureData || (r.Target != TargetKind.None && src.Bytes <= maxBytes && src.Bytes >= minBytes))
-                && (keepColour || format is OutFormat.Jpeg or OutFormat.Png or OutFormat.Webp))
+                && (copyOriginal || format is OutFormat.Jpeg or OutFormat.Png or OutFormat.Webp))
             {
                 try
                 {
                     var original = File.ReadAllBytes(src.Path);
-                    var bytes = keepColour
+                    var bytes = copyOriginal
                         ? original
                         : format switch
                         {
@@ -548,12 +544,12 @@ public static class Engine
                         o.Bytes = bytes;
                         o.Width = src.Width;
                         o.Height = src.Height;
-                        o.Unchanged = keepColour;               // not even the metadata was written again
-                        o.Lossless = !keepColour;
-                        o.Notes.Add(keepColour
+                        o.Unchanged = copyOriginal;             // not even the metadata was written again
+                        o.Lossless = !copyOriginal;
+                        o.Notes.Add(copyOriginal
                             ? "Nothing to change: this is a copy of the original."
                             : "Only the metadata was rewritten; the picture itself was not re-compressed.");
-                        if (!keepColour && meta.HasExtras) o.Notes.Add("Extra data stored after the picture (such as a motion-photo clip) is not carried over.");
+                        if (!copyOriginal && meta.HasExtras) o.Notes.Add("Extra data stored after the picture (such as a motion-photo clip) is not carried over.");
                         return o;
                     }
                 }
@@ -643,8 +639,8 @@ public static class Engine
 
             case OutFormat.Avif:
                 // The AVIF encoder takes its input as a PNG.
-                var metaless = new MetaOut { Exif = m.Exif, Xmp = m.Xmp, Icc = m.Icc };
-                var png = PngWriter.Write(px, metaless, PngEffort.Fast); // it's transcoded away a moment later; no need to squeeze it
+                var pngMeta = new MetaOut { Exif = m.Exif, Xmp = m.Xmp, Icc = m.Icc };
+                var png = PngWriter.Write(px, pngMeta, PngEffort.Fast); // it's transcoded away a moment later; no need to squeeze it
                 return Avif.Pad(Avif.Encode(png, quality, r.AvifLossless, job.Threads, job.Cancel), m.PadTo);
 
             case OutFormat.Tiff:
@@ -850,10 +846,10 @@ public static class Engine
         return;
 
         // the EXIF/XMP describe the size actually written
-        MetaOut Meta2(int width, int height) => metaFor(width, height, 0);
+        MetaOut UnpaddedMeta(int width, int height) => metaFor(width, height, 0);
 
         byte[] EncodeAt(int q, int cols = 0)
-            => Encode(px, format, r, q, cols == 0 ? colours : cols, Meta2(px.Width, px.Height), job, out w, out h);
+            => Encode(px, format, r, q, cols == 0 ? colours : cols, UnpaddedMeta(px.Width, px.Height), job, out w, out h);
 
         void Finish(byte[] bytes, int q)
         {

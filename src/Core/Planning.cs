@@ -68,7 +68,7 @@ public sealed class Plan
             case ResizeKind.LongestSide when r.LongSide > 0:
             {
                 // Example: 3000 × 4000 with a long side of 1000 gives f = 0.25 and 750 × 1000.
-                double f = r.LongSide / (double)Math.Max(cw, ch);
+                double f = r.LongSide / Math.Max(cw, ch);
                 newW = cw * f; newH = ch * f; break;
             }
             case ResizeKind.Percent when r.Percent > 0:
