@@ -351,12 +351,12 @@ public static class Containers
     /// </summary>
     public static void PngMeta(Stream o, MetaOut m)
     {
-        if (m.Icc is { Length: > 0 } w) {
+        if (m.Icc is { Length: > 0 } icc) {
             using MemoryStream body = new();
             // The keyword "ICC profile", its null terminator, then compression method 0.
             body.Write("ICC profile\0\0"u8); // A profile name and the compression method, the only one, inside.
             using (ZLibStream z = new(body, CompressionLevel.SmallestSize, leaveOpen: true))
-                z.Write(w);
+                z.Write(icc);
             PngChunk(o, "iCCP", body.ToArray());
         }
 
@@ -699,8 +699,8 @@ public static class Containers
             v[7] = (byte)ch; v[8] = (byte)(ch >> 8); v[9] = (byte)(ch >> 16);
             Chunk("VP8X", v);
             // ICCP must come directly after VP8X, ahead of the image data.
-            if (profile is { Length: > 0 } w)
-                Chunk("ICCP", w);
+            if (profile is { Length: > 0 } icc)
+                Chunk("ICCP", icc);
         }
 
         foreach (var (id, data) in chunks)

@@ -94,14 +94,14 @@ public sealed partial class ExifTags {
 			var n = big ? BinaryPrimitives.ReadUInt32BigEndian(entry[4..]) : BinaryPrimitives.ReadUInt32LittleEndian(entry[4..]);
 
 			// Unknown types give size 0 and are dropped, since their value length can't be known.
-			var unit = Size(type);
-			if (unit == 0) continue;
+			var size = Size(type);
+			if (size == 0) continue;
 			// The multiply is done in long so that a huge count can't overflow. An entry whose
 			// value is over the ceiling, or empty, is skipped rather than failing the whole IFD.
-			var bytes = (long)n * unit;
+			var bytes = (long)n * size;
 
 			// The large-blob tags are the ones a viewer/app needs whole. Threshold-exempt blobs get their own much larger ceiling; everything else is still bounded so a malformed or hostile file can't balloon memory.
-			var blob = tag is 0x02BC or 0x83BB or 0x8773;
+			var blob = tag is TagXmp or TagIptc or TagIcc;
 			var ceiling = blob ? 16 << 20 : 1 << 20;
 			if (bytes > ceiling || bytes <= 0) continue;
 			if (!keepAll && bytes > (1 << 20)) continue;
@@ -226,14 +226,14 @@ public sealed partial class ExifTags {
 
 			// Pixel dimensions are rewritten only when the source recorded them. Both are then
 			// written, even if only one was present.
-			if (Find(t.Exif, 0xA002) is not null || Find(t.Exif, 0xA003) is not null) {
-				Set(t.Exif, Long(0xA002, (uint)width));
-				Set(t.Exif, Long(0xA003, (uint)height));
+			if (Find(t.Exif, TagPixelX) is not null || Find(t.Exif, TagPixelY) is not null) {
+				Set(t.Exif, Long(TagPixelX, (uint)width));
+				Set(t.Exif, Long(TagPixelY, (uint)height));
 			}
 			// After conversion the colour space becomes 1 (sRGB). The interop IFD is dropped
 			// because its colour index describes the old data.
-			if (convertedToSrgb && Find(t.Exif, 0xA001) is not null) {
-				Set(t.Exif, Short(0xA001, 1));
+			if (convertedToSrgb && Find(t.Exif, TagColourSpace) is not null) {
+				Set(t.Exif, Short(TagColourSpace, 1));
 				t.Interop.Clear();
 			}
 		}
@@ -266,11 +266,11 @@ public sealed partial class ExifTags {
 	/// first IFD offset.</summary>
 	public byte[] Build(uint at = 8, bool header = true) {
 		// Pointer tags are regenerated below from the actual layout.
-		var ifd0 = Ifd0.Where(e => e.Tag is not 0x8769 and not 0x8825).ToList();
+		var ifd0 = Ifd0.Where(e => e.Tag is not TagExifIfd and not TagGpsIfd).ToList();
 		// Interop is written only when an EXIF IFD exists to point to it.
-		var exif = Exif.Where(e => e.Tag != 0xA005).ToList();
+		var exif = Exif.Where(e => e.Tag != TagInterop).ToList();
 		var hasExif = exif.Count > 0;
-		var gpsPtr = Gps.Count > 0;
+		var hasGps = Gps.Count > 0;
 		var hasInterop = hasExif && Interop.Count > 0;
 
 		// Offsets are laid out in the order IFD0, EXIF, interop, GPS, which must match the write
@@ -278,13 +278,13 @@ public sealed partial class ExifTags {
 		// are counted in the IfdSize arguments.
 		var cursor = at;
 		var ifd0Start = cursor;
-		cursor += (uint)(IfdSize(ifd0.Count + (hasExif ? 1 : 0) + (gpsPtr ? 1 : 0)) + DataSize(ifd0));
+		cursor += (uint)(IfdSize(ifd0.Count + (hasExif ? 1 : 0) + (hasGps ? 1 : 0)) + DataSize(ifd0));
 		var exifStart = cursor;
 		if (hasExif) cursor += (uint)(IfdSize(exif.Count + (hasInterop ? 1 : 0)) + DataSize(exif));
 		var interopStart = cursor;
 		if (hasInterop) cursor += (uint)(IfdSize(Interop.Count) + DataSize(Interop));
 		var gpsStart = cursor;
-		if (gpsPtr) cursor += (uint)(IfdSize(Gps.Count) + DataSize(Gps));
+		if (hasGps) cursor += (uint)(IfdSize(Gps.Count) + DataSize(Gps));
 
 		using var ms = new MemoryStream();
 		using var w = new BinaryWriter(ms);
@@ -300,15 +300,15 @@ public sealed partial class ExifTags {
 		}
 		// The pointers are added only now, because their targets were known only after the layout
 		// pass.
-		if (hasExif) ifd0.Add(Long(0x8769, exifStart));
-		if (gpsPtr) ifd0.Add(Long(0x8825, gpsStart));
+		if (hasExif) ifd0.Add(Long(TagExifIfd, exifStart));
+		if (hasGps) ifd0.Add(Long(TagGpsIfd, gpsStart));
 		WriteIfd(w, ifd0, ifd0Start);
 		if (hasExif) {
-			if (hasInterop) exif.Add(Long(0xA005, interopStart));
+			if (hasInterop) exif.Add(Long(TagInterop, interopStart));
 			WriteIfd(w, exif, exifStart);
 		}
 		if (hasInterop) WriteIfd(w, Interop, interopStart);
-		if (gpsPtr) WriteIfd(w, Gps, gpsStart);
+		if (hasGps) WriteIfd(w, Gps, gpsStart);
 		return ms.ToArray();
 	}
 

@@ -106,10 +106,10 @@ public static class Meta
             {
                 var payload = new byte[len];
                 f.ReadExactly(payload);
-                // The first Exif and the first XMP segment win, and later ones are ignored. The 6
+                // The first Exif and the first XMP segment win, and later ones are ignored. The
                 // skipped bytes are the Exif signature.
                 if (marker == 0xE1 && Starts(payload, ExifSig) && m.Exif == null)
-                    m.Exif = ExifTags.Parse(payload.AsSpan(6).ToArray());
+                    m.Exif = ExifTags.Parse(payload.AsSpan(ExifSig.Length).ToArray());
                 else if (marker == 0xE1 && Starts(payload, XmpSig) && m.Xmp == null)
                     m.Xmp = payload.AsSpan(XmpSig.Length).ToArray();
                 else if (marker == 0xE2 && Starts(payload, IccSig) && payload.Length > 14)
@@ -303,7 +303,7 @@ public static class Meta
                 long idat = children.FirstOrDefault(b => b.Type == "idat").Start;
                 f.Position = iloc.Start;
                 int v = br.ReadByte(); f.Seek(3, SeekOrigin.Current);
-                byte b4 = (byte)br.ReadByte(), b5 = (byte)br.ReadByte();
+                byte b4 = br.ReadByte(), b5 = br.ReadByte();
                 // These nibbles give byte widths for offset, length and base offset. A width of 0
                 // reads as 0.
                 int offSize = b4 >> 4, lenSize = b4 & 0xF, baseSize = b5 >> 4;
@@ -371,10 +371,10 @@ public static class Meta
                 // "nclx" carries no profile. "prof" and "rICC" are followed by the profile up to
                 // the box end.
                 string kind = Encoding.Latin1.GetString(br.ReadBytes(4));
-                long at = colr.End - f.Position;
-                if ((kind == "prof" || kind == "rICC") && at > 0 && at < 32 * 1024 * 1024)
+                long length = colr.End - f.Position;
+                if ((kind == "prof" || kind == "rICC") && length > 0 && length < 32 * 1024 * 1024)
                 {
-                    m.Icc = br.ReadBytes((int)at);
+                    m.Icc = br.ReadBytes((int)length);
                     // The first colr box holding a profile wins.
                     break;
                 }
@@ -384,7 +384,7 @@ public static class Meta
 
     /// <summary>Dimensions, orientation and whether any image item carries an
     /// alpha channel — enough to understand a HEIF/AVIF without opening it.</summary>
-    public static (int Width, int Height, bool Alpha, int AlphaQuality) HeifInfo(string path)
+    public static (int Width, int Height, bool Alpha, int Frames) HeifInfo(string path)
     {
         try
         {
@@ -401,10 +401,10 @@ public static class Meta
             if (pitm.Type != null)
             {
                 f.Position = pitm.Start;
-                int v2 = br.ReadByte(); f.Seek(3, SeekOrigin.Current);
+                int v = br.ReadByte(); f.Seek(3, SeekOrigin.Current);
                 // Version 0 item ids are 16-bit. Without pitm, primary stays 0 and every item's
                 // properties count.
-                primary = v2 == 0 ? Be16(br) : Be32(br);
+                primary = v == 0 ? Be16(br) : Be32(br);
             }
 
             var iprp = children.FirstOrDefault(b => b.Type == "iprp");
@@ -446,7 +446,7 @@ public static class Meta
                 }
             }
 
-            int w = 0, hh = 0; bool mirror = false;
+            int w = 0, hh = 0; bool quarterTurn = false;
             // With no associations, every property is considered in file order.
             foreach (int ix in assoc.Count > 0 ? assoc : Enumerable.Range(1, properties.Count))
             {
@@ -456,11 +456,11 @@ public static class Meta
                 f.Position = p.Start;
                 // ispe is a full box holding width then height. The first one seen wins.
                 if (p.Type == "ispe" && w == 0) { f.Seek(4, SeekOrigin.Current); w = (int)Be32(br); hh = (int)Be32(br); }
-                else if (p.Type == "irot") mirror ^= (br.ReadByte() & 1) == 1;
+                else if (p.Type == "irot") quarterTurn ^= (br.ReadByte() & 1) == 1;
             }
             // a top-level moov box marks an image sequence
-            bool he = top.Any(b => b.Type == "moov");
-            return mirror ? (hh, w, alpha, he ? 2 : 1) : (w, hh, alpha, he ? 2 : 1);
+            bool sequence = top.Any(b => b.Type == "moov");
+            return quarterTurn ? (hh, w, alpha, sequence ? 2 : 1) : (w, hh, alpha, sequence ? 2 : 1);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or OverflowException)
         {
@@ -478,7 +478,7 @@ public static class Meta
     {
         ulong v = 0;
         // At end of stream ReadByte throws EndOfStreamException, an IOException.
-        for (int i = 0; i < n; i++) v = (v << 8) | (byte)r.ReadByte();
+        for (int i = 0; i < n; i++) v = (v << 8) | r.ReadByte();
         return v;
     }
 }

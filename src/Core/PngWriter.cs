@@ -175,8 +175,8 @@ public static class PngWriter
         var meta = new List<ExifEntry>();
         if (exif != null) meta.AddRange(exif.SharedMetadata());
         // iTXt and iCCP open with their keyword, flags and method; the profile is stored compressed.
-        if (xmp != null) meta.Add(ExifTags.Bytes(700, 1, [.. "XML:com.adobe.xmp\0\0\0\0\0"u8, .. xmp]));
-        if (icc != null) meta.Add(ExifTags.Bytes(34675, 7, [.. "ICC profile\0\0"u8, .. Adler.DeflateMax(icc)]));
+        if (xmp != null) meta.Add(ExifTags.Bytes(ExifTags.TagXmp, 1, [.. "XML:com.adobe.xmp\0\0\0\0\0"u8, .. xmp]));
+        if (icc != null) meta.Add(ExifTags.Bytes(ExifTags.TagIcc, 7, [.. "ICC profile\0\0"u8, .. Adler.DeflateMax(icc)]));
 
         if (exif == null)
         {
@@ -194,7 +194,7 @@ public static class PngWriter
 
         ms.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
         Chunk(ms, "IHDR", ihdr);
-        foreach (var m in meta) Chunk(ms, m.Tag == 700 ? "iTXt" : m.Tag == 34675 ? "iCCP" : m.Tag == 9 ? "pHYs" : "eXIf", m.Data);
+        foreach (var m in meta) Chunk(ms, m.Tag == ExifTags.TagXmp ? "iTXt" : m.Tag == ExifTags.TagIcc ? "iCCP" : m.Tag == 9 ? "pHYs" : "eXIf", m.Data);
         // Palette pictures are never filtered, so the adaptive pass is skipped for them.
         var packedAll = pal == null ? Packed(strategy, 0, h) : [];
         if (pal != null)

@@ -28,13 +28,13 @@ public static class TiffWriter
         var src = r.Data;
         Parallel.For(0, strips, s =>
         {
-            // y1 is the strip's row count; only the last strip may be shorter.
-            int y0 = s * rowsPerStrip, y1 = Math.Min(rowsPerStrip, h - y0);
-            var buf = new byte[y1 * row];
-            for (int x = 0; x < y1; x++)
+            // rows is the strip's row count; only the last strip may be shorter.
+            int y0 = s * rowsPerStrip, rows = Math.Min(rowsPerStrip, h - y0);
+            var buf = new byte[rows * row];
+            for (int y = 0; y < rows; y++)
             {
-                int pix = (y0 + x) * w * sc, o = x * row;
-                if (grey) { var sp = src.AsSpan(pix, w); sp.CopyTo(buf.AsSpan(o)); }
+                int pix = (y0 + y) * w * sc, o = y * row;
+                if (grey) src.AsSpan(pix, w).CopyTo(buf.AsSpan(o));
                 else
                     for (int i = 0; i < w; i++, pix += sc)
                     {
@@ -47,7 +47,7 @@ public static class TiffWriter
                 // the original when it's taken (byte-wrapping, so a difference is at worst a whole byte).
                 // With nothing to difference, the packing loop above is already the whole job.
                 if (kind != TiffKind.None)
-                    for (int i = (x + 1) * row - 1; i >= x * row + spp; i--) buf[i] -= buf[i - spp];
+                    for (int i = (y + 1) * row - 1; i >= y * row + spp; i--) buf[i] -= buf[i - spp];
             }
             packed[s] = kind switch
             {
@@ -98,15 +98,15 @@ public static class TiffWriter
         if (kind != TiffKind.None) structure.Add(ExifTags.Short(317, 2));
         // ExtraSamples 2: unassociated alpha.
         if (alpha) structure.Add(ExifTags.Short(338, 2));
-        if (xmp != null && xmp.Length > 0) structure.Add(ExifTags.Bytes(700, 1, xmp));
-        if (icc != null && icc.Length > 0) structure.Add(ExifTags.Bytes(34675, 7, icc));
+        if (xmp != null && xmp.Length > 0) structure.Add(ExifTags.Bytes(ExifTags.TagXmp, 1, xmp));
+        if (icc != null && icc.Length > 0) structure.Add(ExifTags.Bytes(ExifTags.TagIcc, 7, icc));
         // Tags this writer sets replace any copied from the source metadata.
         ifd.Ifd0.RemoveAll(e => structure.Any(s => s.Tag == e.Tag));
         ifd.Ifd0.AddRange(structure);
 
         if (dpi is int d) ifd.SetDpi(d);
         else if (ifd.Dpi == 0) ifd.SetDpi(96);
-        if (ifd.Ifd0.All(e => e.Tag != 274)) ifd.Orientation = 1;  // a declared orientation
+        if (ifd.Ifd0.All(e => e.Tag != ExifTags.TagOrientation)) ifd.Orientation = 1;  // a declared orientation
         long ifdPos = ms.Position;
         wr.Write(ifd.Build((uint)ifdPos, false));
         wr.Flush();
