@@ -181,14 +181,12 @@ public static class Batch
 
                 // Same folder, same name, new format. The result is placed beside it under a
                 // unique temp name FIRST, so the picture being read is never written to.
-                string base_ = Path.Combine(item.Folder, Path.GetFileNameWithoutExtension(item.Path) + Ext(item, o.Format));
+                string target = Path.Combine(item.Folder, Path.GetFileNameWithoutExtension(item.Path) + Ext(item, o.Format));
                 // When the result keeps the original's full path, the name is not checked or
                 // reserved, because the original goes to the Recycle Bin before the result is
                 // moved in. Any other name goes through ReserveFree like an output-folder name.
-                string target;
                 lock (names)
                 {
-                    target = base_;
                     if (!string.Equals(target, source, StringComparison.OrdinalIgnoreCase) &&
                         !ReserveFree(target, source, result, out target)) return;
                     reserved.Add(target);   // taken until this replacement lands
@@ -206,18 +204,18 @@ public static class Batch
                     // The order is write the temp file, send the original to the Recycle Bin, then
                     // move. If sending fails, the finally block deletes the temp file and the
                     // original stays exactly as it was.
-                    string? gone = RecycleBin.Send(source);
-                    if (gone != null)
+                    string? problem = RecycleBin.Send(source);
+                    if (problem != null)
                     {
                         result.Verdict = Verdict.Failed;
-                        result.Reason = "The original could not be put in the Recycle Bin, so it was left alone and nothing was replaced. " + gone;
+                        result.Reason = "The original could not be put in the Recycle Bin, so it was left alone and nothing was replaced. " + problem;
                         return;
                     }
                     // Move -- not overwrite -- so no write goes to a path the original may still
                     // occupy. A file that turned up at the target since the check makes this
                     // throw. The original is in the Recycle Bin by now, so the new picture is kept
                     // under its temp name and the report says where.
-                    try { File.Move(tmp, target!, false); }
+                    try { File.Move(tmp, target, false); }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                     {
                         result.Verdict = Verdict.Failed;
@@ -233,7 +231,7 @@ public static class Batch
                 {
                     if (tmp.Length > 0) try { File.Delete(tmp); } catch (IOException) { } catch (UnauthorizedAccessException) { }
                 }
-                result.Output = target!;
+                result.Output = target;
                 result.Verdict = Verdict.Done;
                 result.Notes.Add("The original is in the Recycle Bin.");
                 return;
@@ -268,16 +266,15 @@ public static class Batch
             // empty folder behind.
             Directory.CreateDirectory(Path.GetDirectoryName(target2)!);
 
-            var stagedDir2 = target2 + "." + Guid.NewGuid().ToString("N")[..8] + ".darkroom-tmp";
+            var tmp2 = target2 + "." + Guid.NewGuid().ToString("N")[..8] + ".darkroom-tmp";
             // A move, not an overwrite. `File.Move(overwrite: false)` throws if the target
             // exists - but only at this moment, and another batch, another copy of
             // Darkroom, or Explorer may have found the same free name since
             // `ReserveFree` looked. Retrying under a new name here, inside the memory
             // gate, wastes one encode rather than overwriting somebody's file.
-            var tmp2 = stagedDir2;
             try
             {
-                File.WriteAllBytes(stagedDir2, bytes);
+                File.WriteAllBytes(tmp2, bytes);
                 while (true)
                 {
                     try
@@ -348,11 +345,11 @@ public static class Batch
                 case ExistsKind.Replace:
                     // The existing file must be gone before the later move with overwrite false,
                     // or that move would throw.
-                    string? gone = RecycleBin.Send(path);
-                    if (gone != null)
+                    string? problem = RecycleBin.Send(path);
+                    if (problem != null)
                     {
                         result.Verdict = Verdict.Skipped;
-                        result.Reason = Path.GetFileName(path) + " is already in the output folder and could not be put in the Recycle Bin. " + gone;
+                        result.Reason = Path.GetFileName(path) + " is already in the output folder and could not be put in the Recycle Bin. " + problem;
                         return false;
                     }
                     result.Notes.Add("A file of the same name was already there; it is in the Recycle Bin now.");
@@ -374,14 +371,14 @@ public static class Batch
     static string CommonFolder(List<string> folders)
     {
         if (folders.Count == 0) return "";
-        string first = folders[0];
+        string common = folders[0];
         foreach (var f in folders.Skip(1))
-            while (first.Length > 0 &&
-                   !(f + Path.DirectorySeparatorChar).StartsWith(first.TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            while (common.Length > 0 &&
+                   !(f + Path.DirectorySeparatorChar).StartsWith(common.TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
-                first = Path.GetDirectoryName(first) ?? "";
+                common = Path.GetDirectoryName(common) ?? "";
             }
-        return first;
+        return common;
     }
 
     /// <summary>

@@ -89,7 +89,7 @@ public static class Session
     /// folder. The output folder is not entered, so what was made is never picked up again;
     /// neither are system folders and links.
     /// </summary>
-    private static IEnumerable<(string file, string folder)> Expand(
+    private static IEnumerable<(string file, string root)> Expand(
         IEnumerable<string> paths, bool subfolders, string outputFolderName, List<string> ignored)
     {
         foreach (string given in paths)
@@ -169,7 +169,7 @@ public static class Session
                     // Reading the container header is the whole cost of adding a thousand pictures.
                     // All cores but one, and at least two, share that work.
                     Parallel.For(0, part.Length, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(2, Environment.ProcessorCount - 1) },
-                        k => items[k] = new Item(part[k].file, part[k].folder, Engine.Probe(part[k].file)));
+                        k => items[k] = new Item(part[k].file, part[k].root, Engine.Probe(part[k].file)));
 
                     added += items.Length;
                     Post(() => { Items.AddRange(items); ListChanged?.Invoke(); });
@@ -272,12 +272,12 @@ public static class Session
                         else if (average == 0d) after += item.Info.Bytes;
                         else
                         {
-                            OutFormat format = recipe.Format == default ? Formats.SameAs(item.Info.Kind) : recipe.Format;
+                            OutFormat format = recipe.Format == OutFormat.Same ? Formats.SameAs(item.Info.Kind) : recipe.Format;
                             double guess = Plan.For(item.Info.Width, item.Info.Height, item.Info.Orientation, recipe).Pixels
                                 * (perPixel.TryGetValue(format, out double rate) ? rate : average);
                             // The guess is held within the recipe's target size range; Min keeps
                             // the lower bound from passing the upper one so Clamp does not throw.
-                            after += (long)Math.Clamp(guess, (double)Math.Min(least, most), (double)most);
+                            after += (long)Math.Clamp(guess, Math.Min(least, most), most);
                         }
                     }
 
