@@ -57,10 +57,10 @@ public sealed class BeforeAfter : FrameworkElement
     /// the tool: fiddling with a setting until the result is what is wanted cannot mean
     /// scrolling back over the same ground each time.
     /// </summary>
-    public void Set(BitmapSource? before, BitmapSource? after, bool render)
+    public void Set(BitmapSource? before, BitmapSource? after, bool keepView)
     {
         _before = before; _after = after;
-        if (!render) Reset();
+        if (!keepView) Reset();
         InvalidateVisual();
         ZoomChanged?.Invoke();
     }
@@ -70,9 +70,9 @@ public sealed class BeforeAfter : FrameworkElement
     /// otherwise the result goes, the view starts over and nothing is drawn until the result is
     /// there, so the pair appears together.
     /// </summary>
-    public void Set(BitmapSource? before, bool render)
+    public void Set(BitmapSource? before, bool keepView)
     {
-        if (render) { Set(before, _after, true); return; }
+        if (keepView) { Set(before, _after, true); return; }
         _before = before; _after = null;
         Reset();
     }

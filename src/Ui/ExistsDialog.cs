@@ -46,17 +46,17 @@ public sealed class ExistsDialog : Dialog
         panel.Children.Add(d._all);
         // Passing IsDefault makes Enter choose Add a number, the choice that leaves the existing
         // file alone; the Skip button from the base gives the default up to it.
-        var step = new Button { Content = "Add a number", Margin = new(10, 0, 0, 0), IsDefault = true,
+        var addNumber = new Button { Content = "Add a number", Margin = new(10, 0, 0, 0), IsDefault = true,
             ToolTip = "The new file is saved as \"name (2)\"; the one already there is left alone." };
         ((Button)d.Buttons.Children[0]).IsDefault = false;
-        var put  = Kit.Ghost("Replace it (old file to the Recycle Bin)");
-        put.Margin = new(10, 0, 0, 0);
-        step.Click += (_, _) => { d._what = ExistsKind.AddNumber; d.DialogResult = true; };
-        put.Click  += (_, _) => { d._what = ExistsKind.Replace; d.DialogResult = true; };
-        d.Buttons.Children.Add(put);
+        var replace = Kit.Ghost("Replace it (old file to the Recycle Bin)");
+        replace.Margin = new(10, 0, 0, 0);
+        addNumber.Click += (_, _) => { d._what = ExistsKind.AddNumber; d.DialogResult = true; };
+        replace.Click += (_, _) => { d._what = ExistsKind.Replace; d.DialogResult = true; };
+        d.Buttons.Children.Add(replace);
         // The buttons are added after the Skip button from the base, so the row reads Skip,
         // Replace, Add a number.
-        d.Buttons.Children.Add(step);
+        d.Buttons.Children.Add(addNumber);
         return d;
     }
 }

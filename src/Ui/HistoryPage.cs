@@ -117,7 +117,7 @@ public sealed class HistoryPage : PageBase
             var actions = Kit.Inline(8, open, redo, show, remove);
 
             var row = Kit.Card(Kit.Stack(3, tag, when, stat, where, new Border { Height = 6 }, actions, lines), 14);
-            ((FrameworkElement)row).Margin = new Thickness(0, 0, 0, 10);
+            row.Margin = new Thickness(0, 0, 0, 10);
             _list.Children.Add(row);
         }
 

@@ -21,16 +21,16 @@ public sealed class NameDialog : Dialog
                              Func<string, string> warn)
     {
         var panel = new StackPanel();
-        // The initial text is set before TextChanged is hooked, so Show_ below has to run once by
+        // The initial text is set before TextChanged is hooked, so ShowWarning below has to run once by
         // hand to show the warning for it.
         var d = new NameDialog(owner, title, panel, confirm, warn) { _name = { Text = initial } };
-        d._name.TextChanged += (_, _) => d.Show_();
+        d._name.TextChanged += (_, _) => d.ShowWarning();
         panel.Children.Add(Kit.T(lead, 13, Kit.Dim, false, true));
         panel.Children.Add(new Border { Height = 10 });
         panel.Children.Add(d._name);
         d._note.Margin = new(0, 8, 0, 0);
         panel.Children.Add(d._note);
-        d.Show_();
+        d.ShowWarning();
 
         // Focus and selection wait for Loaded, because before that the box is not in a shown
         // window. Typing then replaces the initial value.
@@ -42,7 +42,7 @@ public sealed class NameDialog : Dialog
     /// The warning is never asked for an empty value, and a null warning hides the line so it takes
     /// no space.
     /// </summary>
-    private void Show_() { var w = Value.Length == 0 ? null : _warn(Value); _note.Text = w ?? ""; _note.Visibility = w == null ? Visibility.Collapsed : Visibility.Visible; }
+    private void ShowWarning() { var w = Value.Length == 0 ? null : _warn(Value); _note.Text = w ?? ""; _note.Visibility = w == null ? Visibility.Collapsed : Visibility.Visible; }
 
     /// <summary>
     /// Warnings only inform. A blank or all-space name is the one value that is refused.

@@ -187,7 +187,7 @@ public sealed class PicturesPage : PageBase
         _list.AddHandler(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(TileClicked), true);
 
         // Shown while the list is empty.
-        var hint = new Border
+        _empty = new Border
         {
             BorderBrush = Kit.Line,
             BorderThickness = new Thickness(2),
@@ -199,8 +199,7 @@ public sealed class PicturesPage : PageBase
                 Center(Kit.T("or use the Add buttons above, or \"Send to → Open with Darkroom\" in Explorer.", 13, Kit.Dim)),
                 Center(Kit.T("Your originals are only read. Results go to a new folder.", 12.5, Kit.Faint)))
         };
-        _empty = hint;
-        ((StackPanel)hint.Child).VerticalAlignment = VerticalAlignment.Center;
+        ((StackPanel)_empty.Child).VerticalAlignment = VerticalAlignment.Center;
         _gridHost.Children.Add(_list);
         _gridHost.Children.Add(_empty);
 
@@ -274,23 +273,23 @@ public sealed class PicturesPage : PageBase
         var progress = Kit.Card(stack, 14);
         progress.Margin = new Thickness(0, 12, 0, 0);
 
-        var sidebar = new Grid();
-        sidebar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        sidebar.RowDefinitions.Add(new RowDefinition());
-        sidebar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        sidebar.ColumnDefinitions.Add(new ColumnDefinition());
-        sidebar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var layout = new Grid();
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        layout.RowDefinitions.Add(new RowDefinition());
+        layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        layout.ColumnDefinitions.Add(new ColumnDefinition());
+        layout.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         Grid.SetColumnSpan(toolbar, 2);
-        sidebar.Children.Add(toolbar);
+        layout.Children.Add(toolbar);
 
-        Grid.SetRow(_gridHost, 1); sidebar.Children.Add(_gridHost);
-        Grid.SetRow(_previewHost, 1); sidebar.Children.Add(_previewHost);
+        Grid.SetRow(_gridHost, 1); layout.Children.Add(_gridHost);
+        Grid.SetRow(_previewHost, 1); layout.Children.Add(_previewHost);
 
-        Grid.SetRow(_panel, 1); Grid.SetColumn(_panel, 1); sidebar.Children.Add(_panel);
+        Grid.SetRow(_panel, 1); Grid.SetColumn(_panel, 1); layout.Children.Add(_panel);
 
-        Grid.SetRow(progress, 2); Grid.SetColumnSpan(progress, 2); sidebar.Children.Add(progress);
+        Grid.SetRow(progress, 2); Grid.SetColumnSpan(progress, 2); layout.Children.Add(progress);
 
-        Content = sidebar;
+        Content = layout;
 
         Session.ListChanged += () =>
         {
@@ -551,20 +550,20 @@ public sealed class PicturesPage : PageBase
     {
         // ProgressDone is written by the batch while this runs on the UI thread. The volatile read
         // makes sure the latest count is seen.
-        var index = Volatile.Read(ref Session.ProgressDone);
+        var done = Volatile.Read(ref Session.ProgressDone);
         // Max(1, …) prevents a division by zero before the total is known.
         var of = Math.Max(1, Session.ProgressTotal);
-        _meter.Set(index * 100.0 / of, null);
+        _meter.Set(done * 100.0 / of, null);
         var elapsed = DateTime.Now - Session.ProgressStarted;
         // The time left is shown only after 3 pictures, so the first slow ones do not swing it
         // wildly. For example, 30 s for 3 of 10 gives 10 s each, so about 70 s left.
-        var rest = index >= 3 && index < of
-            ? "  ·  about " + Fmt.Duration(TimeSpan.FromSeconds(elapsed.TotalSeconds / index * (of - index))) + " left"
+        var rest = done >= 3 && done < of
+            ? "  ·  about " + Fmt.Duration(TimeSpan.FromSeconds(elapsed.TotalSeconds / done * (of - done))) + " left"
             : "";
         var paused = Session.Control?.Paused == true;
         var stopping = Session.Control?.Cancelled == true;
         _progress.Text = (stopping ? "Stopping after the pictures in hand…  " : paused ? "Paused.  " : "")
-            + $"{index:N0} of {of:N0}" + (Session.ProgressName.Length > 0 ? "  ·  " + Session.ProgressName : "") + (paused || stopping ? "" : rest);
+            + $"{done:N0} of {of:N0}" + (Session.ProgressName.Length > 0 ? "  ·  " + Session.ProgressName : "") + (paused || stopping ? "" : rest);
     }
 
     /// <summary>Runs the listed pictures (every one showing when none are given), showing the conflict question and
@@ -623,7 +622,7 @@ public sealed class PicturesPage : PageBase
         // Forgets the left image's key, so a newly opened picture always builds its own left
         // image.
         _beforeKey = "";
-        _viewer.Set(null, render: false);
+        _viewer.Set(null, keepView: false);
         Focus();
         RenderPreview(fresh: true);
     }
@@ -634,7 +633,7 @@ public sealed class PicturesPage : PageBase
         _previewWork?.Cancel();
         _previewItem = null;
         _beforeBitmap = null;
-        _viewer.Set(null, render: false);
+        _viewer.Set(null, keepView: false);
         _previewHost.Visibility = Visibility.Collapsed;
         _gridHost.Visibility = Visibility.Visible;
     }
@@ -668,8 +667,8 @@ public sealed class PicturesPage : PageBase
         // Any preview still being worked out is cancelled, so only the latest request can reach
         // the viewer.
         _previewWork?.Cancel();
-        var owner = _previewWork = new CancellationTokenSource();
-        var token = owner.Token;
+        _previewWork = new CancellationTokenSource();
+        var token = _previewWork.Token;
         // The recipe is cloned so edits made while this runs do not change what is being worked
         // out. The saved key records which recipe the result belongs to.
         var recipe = Session.Recipe.Clone();
@@ -704,7 +703,7 @@ public sealed class PicturesPage : PageBase
                 _beforeKey = beforeKey;
                 // When freshly opened, the viewer is not drawn until the result arrives, so the
                 // pair appears together; where no result comes, the left picture is drawn alone.
-                _viewer.Set(fitted, render: !fresh);
+                _viewer.Set(fitted, keepView: !fresh);
             }
 
             var rejected = recipe.Problems();
@@ -724,7 +723,7 @@ public sealed class PicturesPage : PageBase
             }, token);
             if (token.IsCancellationRequested || _previewItem != item) return;
             // The cached left image is reused when only settings that do not shape it changed.
-            _viewer.Set(_beforeBitmap, resultImage, render: !fresh);
+            _viewer.Set(_beforeBitmap, resultImage, keepView: !fresh);
 
             // The result is kept against the recipe key, so it can be reused for the same recipe.
             Session.Remember(item, key, outcome);

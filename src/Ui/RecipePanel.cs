@@ -500,7 +500,7 @@ public sealed class RecipePanel : UserControl
                 Width = 26, Height = 26, CornerRadius = new CornerRadius(5),
                 BorderBrush = Kit.Line, BorderThickness = new Thickness(1),
             };
-            void Paint()
+            void PaintSwatch()
             {
                 // A background that cannot be parsed is drawn as white.
                 var c = Colour.Parse(R.Background) ?? new Colour(255, 255, 255);
@@ -515,10 +515,10 @@ public sealed class RecipePanel : UserControl
                 // typed.
                 if (Colour.Parse(hex.Text) is not { } c) return;
                 R.Background = c.Hex;
-                Paint();
+                PaintSwatch();
                 Changed();
             };
-            Paint();
+            PaintSwatch();
 
             var presets = new StackPanel { Orientation = Orientation.Horizontal };
             foreach (var preset in new[] { "#FFFFFF", "#000000", "#808080", "#F5F0E6" })
@@ -669,7 +669,7 @@ public sealed class RecipePanel : UserControl
         else
         {
             var pattern = Kit.Input(0, "What the results are called. " +
-                string.Join("; ", from t in Naming.Tokens select t.Item1 + " = " + t.Item2) + ".");
+                string.Join("; ", from t in Naming.Tokens select t.Token + " = " + t.Meaning) + ".");
             pattern.Text = r.NamePattern;
             // The pattern is stored untrimmed, unlike folder names, so spaces in it are kept.
             pattern.TextChanged += (_, _) => { R.NamePattern = pattern.Text; Changed(); };

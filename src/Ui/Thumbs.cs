@@ -65,8 +65,7 @@ public static class Thumbs
             {
                 var problem = Engine.Damage(item.Info);
                 if (problem != null) { item.MarkUnreadable(problem); continue; }
-                BitmapSource bmp = BeforeAfter.Bitmap(Engine.Thumbnail(item.Info, Side, new Job()));
-                item.Thumb = bmp;
+                item.Thumb = BeforeAfter.Bitmap(Engine.Thumbnail(item.Info, Side, new Job()));
                 Item? evicted = null;
                 lock (Gate)
                 {
