@@ -508,7 +508,7 @@ public static class Engine
         var (minBytes, maxBytes) = TargetBytes(r);
 
         // ----------------------------------------------------------------------------------------
-        // KEEP AS-IS: when the recipe changes nothing about the pixels (no resize, crop, rotation, colour change or matte),
+        // When the recipe changes nothing about the pixels (no resize, crop, rotation, colour change or matte),
         // the original is copied, or only its metadata rewritten, instead of compressing the picture again.
         if (Formats.SameFormat(src.Kind, format)
             && plan.Untouched

@@ -104,11 +104,11 @@ public sealed class SettingsPage : PageBase
     /// </summary>
     private void ShowSendTo()
     {
-        var ok = SendTo.OpenExists;
-        _sendTo.Text = ok
+        var exists = SendTo.OpenExists;
+        _sendTo.Text = exists
             ? "\"Open with Darkroom\" is in the Send to menu: select pictures or folders in Explorer, right-click, choose Send to, then Open with Darkroom."
             : "Add \"Open with Darkroom\" to the menu you get from right-click, Send to, in Explorer. It is a shortcut for you alone and needs no administrator.";
-        _sendToButton.Content = ok ? "Remove it from the Send to menu" : "Add it to the Send to menu";
+        _sendToButton.Content = exists ? "Remove it from the Send to menu" : "Add it to the Send to menu";
 
         var pinned = Session.Data.Presets().Where(p => p.Pinned).Select(p => p.Name).ToList();
         _pinned.Text = pinned.Count == 0

@@ -90,7 +90,7 @@ public sealed class SummaryDialog : Dialog
         // appear.
         var dlg = new SummaryDialog(owner, heading, Kit.Stack(12, parts.ToArray()));
 
-        void Section(string heading, Brush colour,
+        void Section(string title, Brush colour,
                      IEnumerable<(string Path, string Reason)> rows)
         {
             var list = rows.ToList();
@@ -106,7 +106,7 @@ public sealed class SummaryDialog : Dialog
                 foreach (var r in g.Take(10)) text.Children.Add(Kit.T(r.Path, 12, Kit.Dim, false, false));
                 if (g.Count() > 10) text.Children.Add(Kit.T($"…and {g.Count() - 10:N0} more", 12, Kit.Faint, false, false));
             }
-            parts.Add(Kit.T(heading, 13, colour, true, true));
+            parts.Add(Kit.T(title, 13, colour, true, true));
             // The list is capped in height so a long skip list cannot make the height-sized window
             // grow past the screen.
             parts.Add(Box(new ScrollViewer { Content = text, MaxHeight = 190,
