@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Media.Imaging;
 using Darkroom.Core;
 
 namespace Darkroom.Ui;
